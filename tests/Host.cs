@@ -72,6 +72,20 @@ internal static class Host
 
     internal static object[] LastSent(string method) => ZRoutedRpc.instance.Wire.Last(sent => sent.Method == method).Args;
 
+    internal static ZPackage Snapshot(params string[] names)
+    {
+        var snapshot = new ZPackage();
+        snapshot.Write(names.Length);
+        foreach (string name in names) snapshot.Write(name);
+        return snapshot;
+    }
+
+    /// <summary>
+    /// The client's server answers its last probe.
+    /// </summary>
+    internal static void Reply(int result, string name) =>
+        ZRoutedRpc.instance.Receive(100L, "GRShipBeacon.Destination", (int)LastSent("GRShipBeacon.Probe")[0], result, new ZDOID(1L, 1u), name, new Vector3(40f, 30f, 0f), Quaternion.identity);
+
     internal static string[] Names(ZPackage snapshot)
     {
         snapshot.SetPos(0);

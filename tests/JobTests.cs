@@ -68,10 +68,7 @@ public sealed class JobTests
         (player, portal, _) = Host.Seaside(server: false);
         Assert.Equal((100L, "GRShipBeacon.SubscribeNames"), ZRoutedRpc.instance.Wire.Select(s => (s.Target, s.Method)).Single());
         Host.Type(player, portal, "sea wolf");
-        var snapshot = new ZPackage();
-        snapshot.Write(1);
-        snapshot.Write("Sea Wolf");
-        ZRoutedRpc.instance.Receive(100L, "GRShipBeacon.Names", snapshot);
+        ZRoutedRpc.instance.Receive(100L, "GRShipBeacon.Names", Host.Snapshot("Sea Wolf"));
         Assert.Contains("→ Ship ‘Sea Wolf’", portal.GetHoverText());
     }
 
@@ -95,7 +92,8 @@ public sealed class JobTests
         Assert.Equal(PortalPalette.Core, light.color);
         // The particles' start colours are blended to Core, so they are compared as printed.
         Assert.Equal(PortalPalette.Core.ToString(), effect.GetComponent<ParticleSystem>().main.startColor.color.ToString());
-        Assert.Equal(PortalPalette.Core.ToString(), GameObject.Find("vfx_portal_connected")!.GetComponent<ParticleSystem>().main.startColor.color.ToString());
+        ParticleSystem flash = GameObject.Find("vfx_portal_connected")!.GetComponent<ParticleSystem>();
+        Assert.Equal(PortalPalette.Core.ToString(), flash.main.startColor.color.ToString());
         effect.GetComponent<ParticleSystemRenderer>().GetPropertyBlock(block, 0);
         Assert.Equal(PortalPalette.Core.r * 2f, block.GetColor(Shader.PropertyToID("_EmissionColor")).r, 4);
         Assert.InRange(portal.m_colorTargetfound.b, 0.5f, 0.9f);
@@ -105,6 +103,7 @@ public sealed class JobTests
         Assert.DoesNotContain("→", portal.GetHoverText());
         Assert.False(portal.m_target_found.m_active);
         Assert.Equal((glow, lit, start), (portal.m_colorTargetfound, light.color, effect.GetComponent<ParticleSystem>().main.startColor));
+        Assert.Equal(new Color(1f, 1f, 1f), flash.main.startColor.color);
         effect.GetComponent<ParticleSystemRenderer>().GetPropertyBlock(block, 0);
         Assert.True(block.isEmpty);
     }
@@ -121,6 +120,8 @@ public sealed class JobTests
         {
             ship.transform.position += new Vector3(0.02f, 0f, 0f);
             Engine.RunFrame(0.02f);
+            // Held above the ship while the teleport waits.
+            if (frame == 300) Assert.Equal(ship.transform.position.x, player.transform.position.x, 3);
         }
         Assert.True(ship.transform.position.x > 47f);
         Assert.True(World.OnDeck(player, ship));
