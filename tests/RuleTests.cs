@@ -37,7 +37,9 @@ public sealed class RuleTests
         ZNet.instance.AddPeer(new ZNetPeer { m_uid = 2L });
         ZRoutedRpc rpc = ZRoutedRpc.instance;
         string[] Sent() => Host.Names((ZPackage)Host.LastSent("GRShipBeacon.Names")[0]);
-        rpc.Receive(2L, Rename, Host.Zdo(ship).m_uid, "Sea Wolf");
+        // A name given before the server started is indexed from the ship's ZDO.
+        Host.Zdo(ship).Set("GRShipBeacon.Name".GetStableHashCode(), "Sea Wolf");
+        World.Run(0.1f);
         rpc.Receive(2L, "GRShipBeacon.SubscribeNames");
         Assert.Equal(new[] { "Sea Wolf" }, Sent());
         int sent = rpc.Wire.Count;
