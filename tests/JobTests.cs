@@ -68,6 +68,8 @@ public sealed class JobTests
         (player, portal, _) = Host.Seaside(server: false);
         Assert.Equal((100L, "GRShipBeacon.SubscribeNames"), ZRoutedRpc.instance.Wire.Select(s => (s.Target, s.Method)).Single());
         Host.Type(player, portal, "sea wolf");
+        ZRoutedRpc.instance.Receive(3L, "GRShipBeacon.Names", Host.Snapshot("Sea Wolf"));
+        Assert.DoesNotContain("→", portal.GetHoverText());
         ZRoutedRpc.instance.Receive(100L, "GRShipBeacon.Names", Host.Snapshot("Sea Wolf"));
         Assert.Contains("→ Ship ‘Sea Wolf’", portal.GetHoverText());
     }

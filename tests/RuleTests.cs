@@ -28,7 +28,7 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public void DedicatedServerSendsSnapshotsOnChangeAndClientsTrustOnlyTheServer()
+    public void DedicatedServerSendsSnapshotsOnlyWhenNamesChange()
     {
         Host.Load();
         World.Start(dedicated: true);
@@ -52,11 +52,6 @@ public sealed class RuleTests
         World.Run(2.1f);
         Assert.Equal(sent + 2, rpc.Wire.Count);
         Assert.Empty(Sent());
-
-        (Player player, TeleportWorld portal, _) = Host.Seaside(server: false);
-        Host.Type(player, portal, "Sea Wolf");
-        ZRoutedRpc.instance.Receive(3L, "GRShipBeacon.Names", Host.Snapshot("Sea Wolf"));
-        Assert.DoesNotContain("→", portal.GetHoverText());
     }
 
     [Fact]

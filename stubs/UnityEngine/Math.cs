@@ -33,8 +33,6 @@ public record struct Vector3(float x, float y, float z)
 
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
 
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
     public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
 }
 
@@ -47,7 +45,7 @@ public record struct Quaternion(float x, float y, float z, float w)
     /// </summary>
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-    public static Quaternion AngleAxis(float degrees, Vector3 axis)
+    private static Quaternion AngleAxis(float degrees, Vector3 axis)
     {
         float half = degrees * MathF.PI / 360f, s = MathF.Sin(half);
         Vector3 n = axis.normalized;

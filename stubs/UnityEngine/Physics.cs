@@ -44,7 +44,7 @@ public sealed class Rigidbody : Component
 
 public struct LayerMask
 {
-    private static readonly string[] Layers = { "Default", "", "Ignore Raycast", "piece", "piece_nonsolid", "terrain", "static_solid", "vehicle", "character" };
+    private static readonly string[] Layers = { "Default", "", "Ignore Raycast", "piece", "piece_nonsolid", "terrain", "static_solid", "vehicle" };
 
     public static int NameToLayer(string layerName) => Array.IndexOf(Layers, layerName);
 

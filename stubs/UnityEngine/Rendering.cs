@@ -12,29 +12,9 @@ public enum GradientMode { Blend, Fixed }
 
 public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
 
-public struct GradientColorKey
-{
-    public Color color;
-    public float time;
+public record struct GradientColorKey(Color color, float time);
 
-    public GradientColorKey(Color color, float time)
-    {
-        this.color = color;
-        this.time = time;
-    }
-}
-
-public struct GradientAlphaKey
-{
-    public float alpha;
-    public float time;
-
-    public GradientAlphaKey(float alpha, float time)
-    {
-        this.alpha = alpha;
-        this.time = time;
-    }
-}
+public record struct GradientAlphaKey(float alpha, float time);
 
 public sealed class Gradient
 {

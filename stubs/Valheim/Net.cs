@@ -145,9 +145,7 @@ public sealed class ZPackage
     {
         float F() => m_reader.ReadSingle();
         if (type == typeof(int)) return m_reader.ReadInt32();
-        if (type == typeof(long)) return m_reader.ReadInt64();
         if (type == typeof(bool)) return m_reader.ReadBoolean();
-        if (type == typeof(float)) return F();
         if (type == typeof(string)) return m_reader.ReadString();
         if (type == typeof(ZDOID)) return new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
         if (type == typeof(Vector3)) return new Vector3(F(), F(), F());
