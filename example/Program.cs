@@ -34,10 +34,8 @@ public static class Program
         World.Run(3f);
         Console.WriteLine("Portal: " + portal.GetHoverText());
         Console.WriteLine("Portal glow: " + portal.m_colorTargetfound);
-        player.transform.position = new Vector3(0f, 31f, 1f);
-        World.Run(0.1f);
-        portal.Teleport(player);
-        for (int frame = 0; frame < 3000 && player.IsTeleporting(); frame++) Engine.RunFrame(0.02f);
+        World.StepIn(player, portal);
+        World.Travel(player);
         Console.WriteLine($"Player at {player.transform.position}, on the galleon's deck: {World.OnDeck(player, ship)}");
         Console.WriteLine("PortalsUsed: " + Game.instance.m_playerStats.GetValueOrDefault(PlayerStatType.PortalsUsed));
     }

@@ -103,6 +103,24 @@ public static class World
         for (float t = 0f; t < seconds; t += 0.02f) Engine.RunFrame(0.02f);
     }
 
+    /// <summary>
+    /// The player walks up to the portal and steps in.
+    /// </summary>
+    public static void StepIn(Player player, TeleportWorld portal)
+    {
+        player.transform.position = portal.transform.position + Vector3.forward;
+        Run(0.1f);
+        portal.Teleport(player);
+    }
+
+    /// <summary>
+    /// Runs frames until the teleport ends, for a minute at the most.
+    /// </summary>
+    public static void Travel(Player player)
+    {
+        for (int frame = 0; frame < 3000 && player.IsTeleporting(); frame++) Engine.RunFrame(0.02f);
+    }
+
     public static bool OnDeck(Player player, Ship ship)
     {
         var hits = new RaycastHit[8];

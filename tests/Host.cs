@@ -58,18 +58,6 @@ internal static class Host
 
     internal static ZDO Zdo(Component target) => target.GetComponent<ZNetView>().GetZDO();
 
-    internal static void StepIn(Player player, TeleportWorld portal)
-    {
-        player.transform.position = portal.transform.position + Vector3.forward;
-        World.Run(0.1f);
-        portal.Teleport(player);
-    }
-
-    internal static void Travel(Player player)
-    {
-        for (int frame = 0; frame < 3000 && player.IsTeleporting(); frame++) Engine.RunFrame(0.02f);
-    }
-
     internal static object[] LastSent(string method) => ZRoutedRpc.instance.Wire.Last(sent => sent.Method == method).Args;
 
     internal static ZPackage Snapshot(params string[] names)

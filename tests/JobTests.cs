@@ -117,7 +117,7 @@ public sealed class JobTests
         Host.Type(player, World.Rudder(ship), "Sea Wolf");
         Host.Type(player, portal, "Sea Wolf");
         World.Run(2.1f);
-        Host.StepIn(player, portal);
+        World.StepIn(player, portal);
         for (int frame = 0; frame < 3000 && player.IsTeleporting(); frame++)
         {
             ship.transform.position += new Vector3(0.02f, 0f, 0f);

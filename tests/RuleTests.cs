@@ -122,7 +122,7 @@ public sealed class RuleTests
         })
         {
             block();
-            Host.StepIn(player, portal);
+            World.StepIn(player, portal);
             Assert.False(player.IsTeleporting());
             Assert.Equal(message, MessageHud.instance.m_shown.Last());
         }
@@ -130,12 +130,12 @@ public sealed class RuleTests
         (player, portal, _) = Host.Seaside(server: false);
         int runs = Host.VanillaTeleport.Runs;
         Host.Type(player, portal, "Sea Wolf");
-        Host.StepIn(player, portal);
+        World.StepIn(player, portal);
         Host.Type(player, portal, "Sea Crow");
         Host.Reply(1, "Sea Wolf");
         Assert.Equal(runs + 1, Host.VanillaTeleport.Runs);
         Host.Type(player, portal, "Sea Wolf");
-        Host.StepIn(player, portal);
+        World.StepIn(player, portal);
         player.transform.position += Vector3.forward * 5f;
         Host.Reply(1, "Sea Wolf");
         Assert.Equal(runs + 1, Host.VanillaTeleport.Runs);
@@ -148,12 +148,12 @@ public sealed class RuleTests
         (Player player, TeleportWorld portal, _) = Host.Seaside(server: false);
         int runs = Host.VanillaTeleport.Runs;
         Host.Type(player, portal, "Sea Wolf");
-        Host.StepIn(player, portal);
+        World.StepIn(player, portal);
         World.Run(2.9f);
         Assert.Equal(runs, Host.VanillaTeleport.Runs);
         World.Run(0.2f);
         Assert.Equal(runs + 1, Host.VanillaTeleport.Runs);
-        Host.StepIn(player, portal);
+        World.StepIn(player, portal);
         Host.Reply(0, "");
         Assert.Equal(runs + 2, Host.VanillaTeleport.Runs);
     }
@@ -173,11 +173,11 @@ public sealed class RuleTests
             Host.Type(player, World.Rudder(ship), "Sea Wolf");
             Host.Type(player, portal, "Sea Wolf");
             World.Run(2.1f);
-            Host.StepIn(player, portal);
+            World.StepIn(player, portal);
             Vector3 start = player.transform.position;
             World.Run(1f);
             fail(ship);
-            Host.Travel(player);
+            World.Travel(player);
             Assert.Equal(start, player.transform.position);
             Assert.Equal(message, MessageHud.instance.m_shown.Last());
         }
