@@ -85,11 +85,3 @@ namespace BepInEx.Bootstrap
         }
     }
 }
-
-namespace BepInEx.Configuration
-{
-    // The plug-in imports this namespace and uses none of it.
-    public sealed class ConfigFile
-    {
-    }
-}
