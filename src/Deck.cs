@@ -38,9 +38,9 @@ internal static class Deck
             Vector3 point = hull.transform.TransformPoint(hull.center + new Vector3(sample.x * hull.size.x, 0f, sample.y * hull.size.z));
             float water = Floating.GetLiquidLevel(point, 1f, LiquidType.All);
             // Starts at least 6 above the hull point and 3 above the water, and casts 9 down. The
-            // mask -5 keeps every layer except 2 (Unity's Ignore Raycast).
+            // default raycast layers are every layer except 2 (Unity's Ignore Raycast).
             int count = Physics.RaycastNonAlloc(new Vector3(point.x, Mathf.Max(point.y + 6f, water + 3f), point.z), Vector3.down,
-                Hits, 9f, -5, QueryTriggerInteraction.Ignore);
+                Hits, 9f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             RaycastHit best = default;
             for (int i = 0; i < count; i++)
             {

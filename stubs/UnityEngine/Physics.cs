@@ -53,6 +53,11 @@ public struct LayerMask
 
 public static class Physics
 {
+    /// <summary>
+    /// Every layer except 2, Ignore Raycast.
+    /// </summary>
+    public const int DefaultRaycastLayers = ~(1 << 2);
+
     private static IEnumerable<BoxCollider> Boxes(int layerMask, QueryTriggerInteraction query) =>
         GameObject.Live.Where(o => (layerMask & 1 << o.layer) != 0).SelectMany(o => o.components.OfType<BoxCollider>())
             .Where(box => !(box.isTrigger && query == QueryTriggerInteraction.Ignore));
