@@ -26,8 +26,8 @@ namespace WeldeTo
 
         internal static bool BindOreRules()
         {
-            Type preferences = AccessTools.TypeByName("PassiveTree.Conveniences+PortalOre");
-            MethodInfo through = preferences == null ? null : AccessTools.DeclaredMethod(preferences, "Through", new[] { typeof(TeleportWorld), typeof(Func<bool>) });
+            Type portalOre = AccessTools.TypeByName("PassiveTree.Conveniences+PortalOre");
+            MethodInfo through = portalOre == null ? null : AccessTools.DeclaredMethod(portalOre, "Through", new[] { typeof(TeleportWorld), typeof(Func<bool>) });
             // Binding fails if the type or method is absent or returns something other than bool,
             // and travel then skips the ore rules.
             if (through == null || through.ReturnType != typeof(bool)) return false;
@@ -318,12 +318,12 @@ namespace WeldeTo
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
                 MethodInfo original = AccessTools.Method(typeof(ZoneSystem), nameof(ZoneSystem.FindFloor));
-                MethodInfo arrival = AccessTools.DeclaredMethod(typeof(Land), nameof(Floor));
+                MethodInfo floor = AccessTools.DeclaredMethod(typeof(Land), nameof(Floor));
                 // Swaps the FindFloor call for Floor and pushes the player as an extra last
                 // argument after the zone, position and out height already on the stack.
                 return new CodeMatcher(instructions)
                     .MatchStartForward(new CodeMatch(i => i.Calls(original))).ThrowIfInvalid("Player.UpdateTeleport no longer checks FindFloor")
-                    .InsertAndAdvance(new CodeInstruction(OpCodes.Ldarg_0)).SetInstruction(new CodeInstruction(OpCodes.Call, arrival)).InstructionEnumeration();
+                    .InsertAndAdvance(new CodeInstruction(OpCodes.Ldarg_0)).SetInstruction(new CodeInstruction(OpCodes.Call, floor)).InstructionEnumeration();
             }
 
             private static bool Floor(ZoneSystem zone, Vector3 position, out float height, Player player)
@@ -414,19 +414,19 @@ namespace WeldeTo
             {
                 ZDO ship = ZDOMan.instance.GetZDO(id);
                 if (!ShipNames.HasMark(ship)) continue;
-                string real = ShipNames.Name(ship);
-                if (real.Length == 0) continue;
+                string name = ShipNames.Name(ship);
+                if (name.Length == 0) continue;
                 // Keys are case-insensitive, so names differing only in case collapse to the last
                 // one scanned.
-                scan[real] = real;
+                scan[name] = name;
                 string old;
-                changed |= !names.TryGetValue(real, out old) || old != real;
+                changed |= !names.TryGetValue(name, out old) || old != name;
             }
             // The changed flag misses pure removals; the count difference catches them.
             if (!changed && scan.Count == names.Count) return false;
-            var empty = names;
+            var previous = names;
             names = scan;
-            scan = empty;
+            scan = previous;
             Revision++;
             return true;
         }
@@ -445,10 +445,10 @@ namespace WeldeTo
         {
             if (ZNet.instance.IsServer() || !Plugin.FromServer(sender)) return;
             names.Clear();
-            for (int i = snapshot.ReadInt(), next = 0; next < i; next++)
+            for (int count = snapshot.ReadInt(), i = 0; i < count; i++)
             {
-                string real = snapshot.ReadString();
-                names[real] = real;
+                string name = snapshot.ReadString();
+                names[name] = name;
             }
             Revision++;
         }
