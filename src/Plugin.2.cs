@@ -99,7 +99,7 @@ namespace WeldeTo
                         // Another portal with the same tag that is unlinked or linked to this one
                         // means the tag names a portal pair, so the ship target is dropped and
                         // vanilla pairing applies.
-                        if (linked.IsNone() || peerPortal.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == id) { ship = null; break; }
+                        if (linked.IsNone() || linked == id) { ship = null; break; }
                     }
                 }
             }
@@ -111,8 +111,7 @@ namespace WeldeTo
 
         private static void ReceiveRefresh(long sender, int token, bool arrival)
         {
-            Lease lease;
-            if (!ZNet.instance.IsServer() || !Leases.TryGetValue(sender, out lease) || lease.Token != token) return;
+            if (!ZNet.instance.IsServer() || !Leases.TryGetValue(sender, out Lease lease) || lease.Token != token) return;
             ZDO ship = ZDOMan.instance.GetZDO(lease.Ship);
             // A ship destroyed, unmarked or renamed since the probe ends the lease.
             if (!ShipNames.HasMark(ship) || ShipNames.Name(ship) != lease.Name) { Leases.Remove(sender); SendReply(sender, token, Reply.Gone, null); return; }
@@ -365,7 +364,7 @@ namespace WeldeTo
             nextScan = 0;
             // Bumped so holders of the previous list rebuild.
             Revision++;
-            rpc.Register(SubscribeRpc, (Action<long>)(peer => Subscribe(peer)));
+            rpc.Register(SubscribeRpc, Subscribe);
             rpc.Register<ZPackage>(SnapshotRpc, ReceiveSnapshot);
             // On a client the new peer is the server. The server itself never subscribes.
             rpc.m_onNewPeer += RequestNames;
@@ -373,8 +372,7 @@ namespace WeldeTo
 
         internal static string Match(string tag)
         {
-            string result;
-            return names.Count != 0 && names.TryGetValue(tag.Trim(), out result) ? result : null;
+            return names.Count != 0 && names.TryGetValue(tag.Trim(), out string result) ? result : null;
         }
 
         private static void RequestNames(long server)
@@ -419,8 +417,7 @@ namespace WeldeTo
                 // Keys are case-insensitive, so names differing only in case collapse to the last
                 // one scanned.
                 scan[name] = name;
-                string old;
-                changed |= !names.TryGetValue(name, out old) || old != name;
+                changed |= !names.TryGetValue(name, out string old) || old != name;
             }
             // The changed flag misses pure removals; the count difference catches them.
             if (!changed && scan.Count == names.Count) return false;
